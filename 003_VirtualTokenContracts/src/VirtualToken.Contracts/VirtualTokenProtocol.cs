@@ -60,6 +60,16 @@ public abstract class SessionRequestBase : RequestBase
     public string SessionId { get; init; } = "";
 }
 
+public abstract class ResponseBase
+{
+    public bool Success { get; init; }
+    public string Message { get; init; } = "";
+    public string RequestId { get; init; } = "";
+    public string SessionId { get; init; } = "";
+    public AuthState AuthState { get; init; }
+    public DateTime? ExpiresAt { get; init; }
+}
+
 public sealed class GetStatusRequest : RequestBase
 {
     public GetStatusRequest()
@@ -207,4 +217,26 @@ public sealed class RemoveTestCertificatesRequest : RequestBase
 public sealed class RemoveTestCertificatesResponse : ResponseBase
 {
     public int RemovedCount { get; init; }
+}
+
+public sealed class CertificateInfo
+{
+    public string Subject { get; init; } = "";
+    public string Issuer { get; init; } = "";
+    public string Thumbprint { get; init; } = "";
+    public string SerialNumber { get; init; } = "";
+    public DateTime NotBefore { get; init; }
+    public DateTime NotAfter { get; init; }
+}
+
+/// <summary>Sent by the broker to the tray over COM, as JSON with <see cref="JsonDefaults.Options"/>.</summary>
+public sealed class SignatureApprovalRequest
+{
+    public string SessionId { get; init; } = "";
+    public string DocumentName { get; init; } = "";
+    public string Origin { get; init; } = "";
+    public string KeyId { get; init; } = "";
+    public int OriginProcessId { get; init; }
+    public string OriginProcessName { get; init; } = "";
+    public string ErrorMessage { get; init; } = "";
 }

@@ -9,7 +9,7 @@ internal sealed class SessionStore
     private string? _accessToken;
     private string? _roleUuid;
     private DateTime? _expiresAtUtc;
-    private AuthState _state = AuthState.Unauthenticated;
+    private AuthState _state = AuthState.Idle;
 
     public void SetSession(string accessToken, DateTime expiresAtUtc, string? roleUuid = null)
     {
@@ -34,7 +34,7 @@ internal sealed class SessionStore
             _roleUuid = null;
             _expiresAtUtc = null;
             _latestSessionId = Guid.NewGuid().ToString("D");
-            _state = AuthState.Unauthenticated;
+            _state = AuthState.Idle;
         }
     }
 
@@ -82,7 +82,7 @@ internal sealed class SessionStore
                     _roleUuid);
             }
 
-            return new BrokerSessionSnapshot(sessionId, AuthState.Failed, _expiresAtUtc, null, null);
+            return new BrokerSessionSnapshot(sessionId, AuthState.Expired, _expiresAtUtc, null, null);
         }
     }
 
@@ -95,7 +95,7 @@ internal sealed class SessionStore
 
             if (_accessToken is null)
             {
-                _state = AuthState.WaitingForTotp;
+                _state = AuthState.AwaitingTotp;
             }
             else
             {
@@ -125,7 +125,7 @@ internal sealed class SessionStore
                     Message = "Session not found.",
                     RequestId = requestId,
                     SessionId = sessionId,
-                    AuthState = AuthState.Failed,
+                    AuthState = AuthState.Expired,
                     ExpiresAt = _expiresAtUtc
                 };
             }
@@ -143,7 +143,7 @@ internal sealed class SessionStore
                 };
             }
 
-            _state = _accessToken is null ? AuthState.WaitingForTotp : AuthState.Authenticated;
+            _state = _accessToken is null ? AuthState.AwaitingTotp : AuthState.Authenticated;
 
             return new SubmitTotpResponse
             {
@@ -166,7 +166,7 @@ internal sealed class SessionStore
             if (string.IsNullOrWhiteSpace(sessionId) ||
                 !string.Equals(sessionId, _latestSessionId, StringComparison.OrdinalIgnoreCase))
             {
-                return new SigningValidationResult(false, "Session not found.", requestId, sessionId, AuthState.Failed, _expiresAtUtc);
+                return new SigningValidationResult(false, "Session not found.", requestId, sessionId, AuthState.Expired, _expiresAtUtc);
             }
 
             if (_state != AuthState.Authenticated || string.IsNullOrWhiteSpace(_accessToken))
@@ -182,7 +182,7 @@ internal sealed class SessionStore
     {
         if (_expiresAtUtc.HasValue && _expiresAtUtc.Value <= DateTime.UtcNow)
         {
-            _state = AuthState.Failed;
+            _state = AuthState.Expired;
             _accessToken = null;
         }
     }

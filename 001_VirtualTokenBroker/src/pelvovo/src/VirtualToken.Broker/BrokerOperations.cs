@@ -140,7 +140,7 @@ internal sealed class BrokerOperations
         const string callerKind = "desktop_app";
         var callerExecutablePath = "Obdelix Sign";
 
-        _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestType.SignHash} Stage=Start Result=<pending> DurationMs=<pending>");
+        _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestTypes.SignHash} Stage=Start Result=<pending> DurationMs=<pending>");
         if (string.IsNullOrWhiteSpace(hash))
         {
             return Serialize(new SignHashResponse
@@ -171,7 +171,7 @@ internal sealed class BrokerOperations
         for (var attempt = 1; attempt <= 3; attempt++)
         {
             var stopwatch = System.Diagnostics.Stopwatch.StartNew();
-            _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestType.SignHash} Attempt={attempt} Stage=Start Result=<pending> DurationMs=<pending>");
+            _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestTypes.SignHash} Attempt={attempt} Stage=Start Result=<pending> DurationMs=<pending>");
             try
             {
                 var currentSnapshot = _sessions.GetBrokerSession();
@@ -209,7 +209,7 @@ internal sealed class BrokerOperations
                 lastFailure = result;
 
                 stopwatch.Stop();
-                _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestType.SignHash} Attempt={attempt} Stage=Finish Result={(result.Success ? "Success" : "Failure")} DurationMs={stopwatch.ElapsedMilliseconds}");
+                _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestTypes.SignHash} Attempt={attempt} Stage=Finish Result={(result.Success ? "Success" : "Failure")} DurationMs={stopwatch.ElapsedMilliseconds}");
 
                 if (result.Success)
                 {
@@ -266,7 +266,7 @@ internal sealed class BrokerOperations
 
                 if (result.FailureKind == SigningFailureKind.Transient && attempt < 3)
                 {
-                    _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestType.SignHash} Attempt={attempt} Message=Temporary failure, retrying...");
+                    _log($"RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Type={RequestTypes.SignHash} Attempt={attempt} Message=Temporary failure, retrying...");
                     continue;
                 }
 
@@ -310,7 +310,7 @@ internal sealed class BrokerOperations
     {
         var result = _certificateStoreService.GetOrCreateCertificate();
         var action = result.CreatedNew ? "created" : "reused";
-        _log($"RequestId={Safe(requestId)} Type={RequestType.InstallTestCertificate} CertificateAction={action} RemovedDuplicates={result.RemovedDuplicates}");
+        _log($"RequestId={Safe(requestId)} Type={RequestTypes.InstallTestCertificate} CertificateAction={action} RemovedDuplicates={result.RemovedDuplicates}");
         return Serialize(new InstallTestCertificateResponse
         {
             Success = true,
