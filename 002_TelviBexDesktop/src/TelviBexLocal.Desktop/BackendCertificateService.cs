@@ -6,7 +6,11 @@ namespace VirtualToken.Desktop;
 
 internal sealed class BackendCertificateService
 {
-    private static readonly Uri CertificateEndpoint = new("https://api.signing-service.example/publicapi/v1/account/certificates/active");
+    private static Uri CertificateEndpoint => ApiEndpoint("publicapi/v1/account/certificates/active");
+
+    /// <summary>An address of the signing service API, on <c>VIRTUALTOKEN_API_BASE_URL</c> where it is set.</summary>
+    internal static Uri ApiEndpoint(string path) =>
+        new($"{(Environment.GetEnvironmentVariable("VIRTUALTOKEN_API_BASE_URL") is { Length: > 0 } baseUrl ? baseUrl.TrimEnd('/') : "https://api.signing-service.example")}/{path}");
 
     private readonly AuthenticatedHttpClient _httpClient;
 
