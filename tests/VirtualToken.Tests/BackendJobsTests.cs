@@ -35,17 +35,25 @@ public sealed class BackendJobsTests
     }
 
     [Fact]
-    public async Task QueuedSigningRefusesACredentialOfAnotherUsageThanTheDesktopMode()
+    public async Task QueuedSigningChecksTheCredentialAgainstTheDesktopUsageModeBeforeAskingTheTray()
     {
         var backend = await StandInBackend.SharedAsync();
         var broker = Program.ComposeBroker(_ => { });
-        DesktopModeSettingsStore.Save(new DesktopModeSettings { Mode = DesktopUsageMode.DocumentSigning });
         broker.SetSession(await backend.SignInAsync(), DateTime.UtcNow.AddMinutes(5).ToOADate());
+        var clientAuthentication = backend.Certificate(BackendState.ClientAuthentication).Uuid;
 
-        var requestId = broker.EnqueueSign(SHA256.HashData([1, 2, 3]), backend.Certificate(BackendState.ClientAuthentication).Uuid, 4242, "chrome.exe");
+        DesktopModeSettingsStore.Save(new DesktopModeSettings { Mode = DesktopUsageMode.DocumentSigning });
+        Assert.Equal("usage_mismatch", await EnqueueSignAsync(broker, clientAuthentication, "chrome.exe"));
 
-        var payload = JsonDocument.Parse(await BrokerTests.PollResultAsync(broker, requestId)).RootElement;
-        Assert.Equal("usage_mismatch", payload.GetProperty("ErrorCode").GetString());
+        // In Auto mode a browser signs with client authentication: the request goes on to the tray, which COM can't reach here.
+        DesktopModeSettingsStore.Save(new DesktopModeSettings { Mode = DesktopUsageMode.Auto });
+        Assert.Equal("tray_unavailable", await EnqueueSignAsync(broker, clientAuthentication, "chrome.exe"));
+    }
+
+    private static async Task<string?> EnqueueSignAsync(VirtualToken.Broker.Com.VirtualTokenBrokerComServer broker, string keyId, string originProcessName)
+    {
+        var requestId = broker.EnqueueSign(SHA256.HashData([1, 2, 3]), keyId, 4242, originProcessName);
+        return JsonDocument.Parse(await BrokerTests.PollResultAsync(broker, requestId)).RootElement.GetProperty("ErrorCode").GetString();
     }
 
     [Fact]
@@ -74,7 +82,7 @@ public sealed class BackendJobsTests
     }
 
     [Fact]
-    public async Task SigningProviderTellsAWrongOtpFromAnUnknownToken()
+    public async Task SigningProviderTellsAWrongOtpFromAnUnknownTokenAndAnUnreachableService()
     {
         var backend = await StandInBackend.SharedAsync();
         var provider = new BackendSigningProvider(Program.CreateBackendHttpClient(), _ => { });
@@ -88,5 +96,12 @@ public sealed class BackendJobsTests
         var unknownToken = await provider.SignHashAsync(
             BackendState.DocumentSigning, hash, "unknown-token", null, wrongCode, "approval", null, CancellationToken.None);
         Assert.Equal(SigningFailureKind.AuthRequired, unknownToken.FailureKind);
+
+        var stopped = await StandInBackend.StartAsync();
+        var unreachable = new BackendSigningProvider(new HttpClient { BaseAddress = new Uri(stopped.Url + "/") }, _ => { });
+        await stopped.DisposeAsync();
+        var transportError = await unreachable.SignHashAsync(
+            BackendState.DocumentSigning, hash, "token", null, wrongCode, "approval", null, CancellationToken.None);
+        Assert.Equal(SigningFailureKind.Transient, transportError.FailureKind);
     }
 }
