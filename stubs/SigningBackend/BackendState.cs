@@ -9,6 +9,7 @@ public sealed class BackendState
 {
     public const string DocumentSigning = "document_signing";
     public const string ClientAuthentication = "client_authentication";
+    public const string Subject = "CN=Stand-in Test User, O=Stand-in Account, C=RO";
 
     private static readonly TimeSpan CodeLifetime = TimeSpan.FromMinutes(2);
 
@@ -43,8 +44,6 @@ public sealed class BackendState
             new Role(Guid.NewGuid().ToString("D"), "Company", 10)
         ];
     }
-
-    public const string Subject = "CN=Stand-in Test User, O=Stand-in Account, C=RO";
 
     public TimeSpan TokenLifetime { get; }
 

@@ -101,6 +101,7 @@ public partial class MainWindow : Window
 
     private async void SignIn_Click(object sender, RoutedEventArgs e) => await RunAsync(async () =>
     {
+        SignInButton.IsEnabled = false;
         await _oauthService.LoginAsync(DesktopLogger.Log);
         _tokenTimer.Start();
         UpdateAccountState();
