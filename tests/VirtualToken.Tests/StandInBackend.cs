@@ -1,9 +1,8 @@
 using System.Net;
-using System.Security.Cryptography;
-using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using SigningBackend;
+using VirtualToken.Desktop;
 using Xunit;
 
 namespace VirtualToken.Tests;
@@ -38,8 +37,8 @@ internal sealed class StandInBackend : IAsyncDisposable
     public async Task<string> SignInAsync()
     {
         const string redirectUri = "http://localhost:53682/callback";
-        var verifier = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-        var challenge = Convert.ToBase64String(SHA256.HashData(Encoding.ASCII.GetBytes(verifier))).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var verifier = PkceHelper.GenerateCodeVerifier();
+        var challenge = PkceHelper.GenerateCodeChallenge(verifier);
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         using var authorization = await http.GetAsync(
             $"{Url}/realms/Obdelix/protocol/openid-connect/auth?client_id=desktop&response_type=code&scope=openid" +

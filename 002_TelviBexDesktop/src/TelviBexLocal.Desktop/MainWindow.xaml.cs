@@ -121,13 +121,7 @@ public partial class MainWindow : Window
 
         await RunAsync(async () =>
         {
-            var settings = DesktopModeSettingsStore.Load();
-            DesktopModeSettingsStore.Save(new DesktopModeSettings
-            {
-                Mode = settings.Mode,
-                SelectedRoleUuid = role.RoleUuid,
-                ManagedCertificates = settings.ManagedCertificates
-            });
+            SaveSettings(null, role.RoleUuid);
             DesktopLogger.Log($"Role selected. RoleUuid={role.RoleUuid}");
             if (_oauthService.IsLoggedIn)
             {
@@ -145,13 +139,7 @@ public partial class MainWindow : Window
 
         await RunAsync(() =>
         {
-            var settings = DesktopModeSettingsStore.Load();
-            DesktopModeSettingsStore.Save(new DesktopModeSettings
-            {
-                Mode = mode,
-                SelectedRoleUuid = settings.SelectedRoleUuid,
-                ManagedCertificates = settings.ManagedCertificates
-            });
+            SaveSettings(mode, null);
             DesktopLogger.Log($"Usage mode saved. Mode={mode}");
             return Task.CompletedTask;
         });
@@ -270,6 +258,18 @@ public partial class MainWindow : Window
         {
             UpdateAccountState();
         }
+    }
+
+    /// <summary>Saves what changed and keeps the other settings as they are.</summary>
+    private static void SaveSettings(DesktopUsageMode? mode, string? selectedRoleUuid)
+    {
+        var settings = DesktopModeSettingsStore.Load();
+        DesktopModeSettingsStore.Save(new DesktopModeSettings
+        {
+            Mode = mode ?? settings.Mode,
+            SelectedRoleUuid = selectedRoleUuid ?? settings.SelectedRoleUuid,
+            ManagedCertificates = settings.ManagedCertificates
+        });
     }
 
     private static string DescribeCertificate(CertificateInfo? certificate)
