@@ -14,6 +14,7 @@ internal sealed class OAuthService : IDisposable
 
     private readonly HttpClient _httpClient;
     private readonly OAuthOptions _options;
+    private readonly bool _ownsHttpClient;
     private readonly SemaphoreSlim _refreshLock = new(1, 1);
 
     private OAuthTokenSet? _tokens;
@@ -22,6 +23,7 @@ internal sealed class OAuthService : IDisposable
     {
         _options = options;
         _httpClient = httpClient ?? new HttpClient();
+        _ownsHttpClient = httpClient is null;
     }
 
     public event Action<OAuthTokenSet>? TokensUpdated;
@@ -233,7 +235,7 @@ internal sealed class OAuthService : IDisposable
             TokensUpdated?.Invoke(_tokens);
             log?.Invoke("Token refreshed");
         }
-        catch
+        catch (Exception ex) when (ex is not (OperationCanceledException or HttpRequestException))
         {
             _tokens = null;
             TokensCleared?.Invoke();
@@ -499,6 +501,7 @@ internal sealed class OAuthService : IDisposable
     public void Dispose()
     {
         _refreshLock.Dispose();
-        _httpClient.Dispose();
+        if (_ownsHttpClient)
+            _httpClient.Dispose();
     }
 }

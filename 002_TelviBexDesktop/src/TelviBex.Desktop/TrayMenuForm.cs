@@ -51,13 +51,13 @@ internal sealed class TrayMenuForm : Form
         rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 12f));
         rootLayout.RowStyles.Add(new RowStyle(SizeType.Absolute, 32f));
 
-        Panel openRow = CreateActionRow("Open TelviBex", enabled: true, () =>
+        Panel openRow = CreateActionRow("Open TelviBex", enabled: () => true, () =>
         {
             _openAction();
             Close();
         });
 
-        _launchAtSignInRow = CreateActionRow("Launch at sign-in", launchAtSignInEnabled, () =>
+        _launchAtSignInRow = CreateActionRow("Launch at sign-in", () => _launchAtSignInEnabled, () =>
         {
             if (!_launchAtSignInEnabled)
             {
@@ -79,7 +79,7 @@ internal sealed class TrayMenuForm : Form
             BackColor = Color.FromArgb(232, 238, 241)
         };
 
-        Panel exitRow = CreateActionRow("Exit TelviBex", enabled: true, () =>
+        Panel exitRow = CreateActionRow("Exit TelviBex", enabled: () => true, () =>
         {
             _exitAction();
             Close();
@@ -149,7 +149,7 @@ internal sealed class TrayMenuForm : Form
         e.Graphics.DrawPath(borderPen, path);
     }
 
-    private Panel CreateActionRow(string text, bool enabled, Action action)
+    private Panel CreateActionRow(string text, Func<bool> enabled, Action action)
     {
         Panel row = new()
         {
@@ -157,7 +157,7 @@ internal sealed class TrayMenuForm : Form
             Margin = Padding.Empty,
             Padding = new Padding(10, 0, 10, 0),
             BackColor = Color.White,
-            Cursor = enabled ? Cursors.Hand : Cursors.Arrow
+            Cursor = enabled() ? Cursors.Hand : Cursors.Arrow
         };
 
         Label checkLabel = new()
@@ -177,7 +177,7 @@ internal sealed class TrayMenuForm : Form
             Dock = DockStyle.Fill,
             TextAlign = ContentAlignment.MiddleLeft,
             Font = new Font("Segoe UI", 9f, FontStyle.Regular, GraphicsUnit.Point),
-            ForeColor = enabled ? Color.FromArgb(17, 53, 60) : Color.FromArgb(153, 170, 176),
+            ForeColor = enabled() ? Color.FromArgb(17, 53, 60) : Color.FromArgb(153, 170, 176),
             Text = text
         };
 
@@ -186,7 +186,7 @@ internal sealed class TrayMenuForm : Form
 
         void SetHover(bool hovered)
         {
-            if (!enabled)
+            if (!enabled())
             {
                 row.BackColor = Color.White;
                 return;
@@ -204,7 +204,7 @@ internal sealed class TrayMenuForm : Form
 
         void InvokeActionIfEnabled()
         {
-            if (enabled)
+            if (enabled())
             {
                 action();
             }

@@ -9,6 +9,8 @@ internal static class DesktopStartupManager
     private const string RunValueName = "TelviBex.Desktop";
     private const string LegacyRunValueName = "VirtualToken.Desktop";
     private const string LegacyTrayRunValueName = "VirtualToken.Tray";
+    private const string PreferencesKeyPath = @"Software\Obdelix\VirtualToken";
+    private const string LaunchAtSignInDisabledValueName = "LaunchAtSignInDisabled";
     private static readonly string CurrentExecutablePath = Path.GetFullPath(
         Environment.ProcessPath ?? throw new InvalidOperationException("Unable to resolve desktop executable path."));
     private static readonly string ExpectedRunValue = $"\"{CurrentExecutablePath}\" --background";
@@ -21,7 +23,7 @@ internal static class DesktopStartupManager
             return;
         }
 
-        if (IsRegistered())
+        if (IsRegistered() || IsDisabledByUser())
         {
             return;
         }
@@ -53,8 +55,19 @@ internal static class DesktopStartupManager
         return currentValue is not null && string.Equals(currentValue, ExpectedRunValue, StringComparison.OrdinalIgnoreCase);
     }
 
+    private static bool IsDisabledByUser()
+    {
+        using var preferencesKey = Registry.CurrentUser.OpenSubKey(PreferencesKeyPath);
+        return preferencesKey?.GetValue(LaunchAtSignInDisabledValueName) is 1;
+    }
+
     public static void SetRegistered(bool registered)
     {
+        using (var preferencesKey = Registry.CurrentUser.CreateSubKey(PreferencesKeyPath, writable: true))
+        {
+            preferencesKey.SetValue(LaunchAtSignInDisabledValueName, registered ? 0 : 1, RegistryValueKind.DWord);
+        }
+
         using var runKey = Registry.CurrentUser.CreateSubKey(RunKeyPath, writable: true)
             ?? throw new InvalidOperationException("Unable to open the current user Run registry key.");
 
