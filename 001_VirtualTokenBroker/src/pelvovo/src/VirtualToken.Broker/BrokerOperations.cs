@@ -276,6 +276,7 @@ internal sealed class BrokerOperations
             {
                 stopwatch.Stop();
                 _log($"Signing provider error for RequestId={Safe(requestId)} SessionId={Safe(sessionId)} Attempt={attempt}: {ex.Message}");
+                lastFailure = new SigningResult { Message = ex.Message };
                 break;
             }
         }
