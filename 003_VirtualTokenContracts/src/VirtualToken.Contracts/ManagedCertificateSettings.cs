@@ -78,6 +78,7 @@ public static class DesktopModeSettingsStore
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
+                throw new InvalidOperationException($"Unable to save desktop settings: {ex.Message}", ex);
             }
         }
     }
