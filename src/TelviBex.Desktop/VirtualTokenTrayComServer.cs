@@ -5,8 +5,8 @@ using VirtualToken.Contracts;
 namespace VirtualToken.Desktop;
 
 [ComVisible(true)]
-[Guid("E3EFA05A-DAFD-48F4-B7C3-AEFA1EC04A5B")]
-[ProgId("VirtualToken.Tray")]
+[Guid(ClassId)]
+[ProgId(ProgId)]
 [ClassInterface(ClassInterfaceType.None)]
 public sealed class VirtualTokenTrayComServer : IVirtualTokenTray
 {

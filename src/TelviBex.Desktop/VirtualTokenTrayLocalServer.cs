@@ -36,7 +36,7 @@ internal sealed class VirtualTokenTrayLocalServer : IDisposable
             Marshal.ThrowExceptionForHR(initResult);
         }
 
-        Guid classId = new("E3EFA05A-DAFD-48F4-B7C3-AEFA1EC04A5B");
+        Guid classId = new(VirtualTokenTrayComServer.ClassId);
         _log($"Registering tray COM class object for CLSID {classId:B}.");
         Marshal.ThrowExceptionForHR(
             NativeMethods.CoRegisterClassObject(ref classId, _classFactory, ClsCtx.LocalServer, RegCls.MultipleUse | RegCls.Suspended, out _registrationCookie));

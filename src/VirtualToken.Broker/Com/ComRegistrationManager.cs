@@ -24,10 +24,10 @@ internal static class ComRegistrationManager
         var clsid = FormatClsid();
         var classKey = $@"{ClassesRoot}\CLSID\{clsid}";
         var localServerKey = $@"{classKey}\LocalServer32";
-        var progId = $@"{ClassesRoot}\VirtualToken.Broker";
+        var progId = $@"{ClassesRoot}\{VirtualTokenBrokerComServer.ProgId}";
         var progIdClsid = $@"{progId}\CLSID";
         var progIdCurVer = $@"{progId}\CurVer";
-        var versionedProgId = $@"{ClassesRoot}\VirtualToken.Broker.1";
+        var versionedProgId = $@"{ClassesRoot}\{VirtualTokenBrokerComServer.VersionedProgId}";
         var versionedProgIdClsid = $@"{versionedProgId}\CLSID";
 
         var root = GetRegistrationRoot(log);
@@ -48,8 +48,8 @@ internal static class ComRegistrationManager
 
         using (var key = progIdKey.CreateSubKey("CurVer", writable: true))
         {
-            key?.SetValue(string.Empty, "VirtualToken.Broker.1", RegistryValueKind.String);
-            log($"Wrote {FormatHive(root)}\\{progIdCurVer} (Default) = {"VirtualToken.Broker.1"}");
+            key?.SetValue(string.Empty, VirtualTokenBrokerComServer.VersionedProgId, RegistryValueKind.String);
+            log($"Wrote {FormatHive(root)}\\{progIdCurVer} (Default) = {VirtualTokenBrokerComServer.VersionedProgId}");
         }
 
         using var versionedProgIdKey = root.CreateSubKey(versionedProgId, writable: true)
@@ -76,13 +76,13 @@ internal static class ComRegistrationManager
 
         using (var key = clsidKey.CreateSubKey("ProgId", writable: true))
         {
-            key?.SetValue(string.Empty, "VirtualToken.Broker.1", RegistryValueKind.String);
-            log($"Wrote {FormatHive(root)}\\{classKey}\\ProgId (Default) = {"VirtualToken.Broker.1"}");
+            key?.SetValue(string.Empty, VirtualTokenBrokerComServer.VersionedProgId, RegistryValueKind.String);
+            log($"Wrote {FormatHive(root)}\\{classKey}\\ProgId (Default) = {VirtualTokenBrokerComServer.VersionedProgId}");
         }
 
         using var versionIndependentKey = clsidKey.CreateSubKey("VersionIndependentProgID", writable: true);
-        versionIndependentKey?.SetValue(string.Empty, "VirtualToken.Broker", RegistryValueKind.String);
-        log($"Wrote {FormatHive(root)}\\{classKey}\\VersionIndependentProgID (Default) = {"VirtualToken.Broker"}");
+        versionIndependentKey?.SetValue(string.Empty, VirtualTokenBrokerComServer.ProgId, RegistryValueKind.String);
+        log($"Wrote {FormatHive(root)}\\{classKey}\\VersionIndependentProgID (Default) = {VirtualTokenBrokerComServer.ProgId}");
     }
 
     public static void UnregisterLocalServer(Action<string> log)
@@ -91,8 +91,8 @@ internal static class ComRegistrationManager
 
         var root = GetRegistrationRoot(log);
         var classKey = $@"{ClassesRoot}\CLSID\{FormatClsid()}";
-        var progId = $@"{ClassesRoot}\VirtualToken.Broker";
-        var versionedProgId = $@"{ClassesRoot}\VirtualToken.Broker.1";
+        var progId = $@"{ClassesRoot}\{VirtualTokenBrokerComServer.ProgId}";
+        var versionedProgId = $@"{ClassesRoot}\{VirtualTokenBrokerComServer.VersionedProgId}";
 
         log($"Unregistering COM Local Server GUID {FormatClsid()}");
         root.DeleteSubKeyTree(classKey, throwOnMissingSubKey: false);
@@ -104,7 +104,7 @@ internal static class ComRegistrationManager
     }
 
     private static string FormatClsid()
-        => "{A94A6C1C-3656-4D2A-865A-1D7D6269A514}";
+        => $"{{{VirtualTokenBrokerComServer.ClassId}}}";
 
     private static RegistryKey GetRegistrationRoot(Action<string> log)
     {
