@@ -87,7 +87,7 @@ internal sealed class SigningCoordinator
             };
         }
 
-        SigningResult? lastFailure = null;
+        SigningResult? lastResult = null;
         for (var attempt = 1; attempt <= MaxOtpAttempts; attempt++)
         {
             var pending = _approvalSessions.CreateSession(keyReference, hashBase64, documentName, origin);
@@ -153,7 +153,7 @@ internal sealed class SigningCoordinator
 
             _log($"OTP received. ApprovalSessionId={pending.SessionId}");
             _log($"Calling backend. ApprovalSessionId={pending.SessionId}");
-            lastFailure = await _signingProvider.SignHashAsync(
+            lastResult = await _signingProvider.SignHashAsync(
                 usage,
                 hashBase64,
                 accessToken,
@@ -163,24 +163,24 @@ internal sealed class SigningCoordinator
                 caller,
                 cancellationToken).ConfigureAwait(false);
 
-            if (lastFailure.Success)
+            if (lastResult.Success)
             {
                 _log($"Signature returned. ApprovalSessionId={pending.SessionId}");
                 _trayNotifier.NotifySigningSucceeded(pending.SessionId);
-                return lastFailure;
+                return lastResult;
             }
 
-            if (lastFailure.FailureKind == SigningFailureKind.RetryableOtp && attempt < MaxOtpAttempts)
+            if (lastResult.FailureKind == SigningFailureKind.RetryableOtp && attempt < MaxOtpAttempts)
             {
                 _log($"OTP rejected by backend; retrying. Attempt={attempt} ApprovalSessionId={pending.SessionId}");
                 continue;
             }
 
-            _trayNotifier.NotifySigningFailure(pending.SessionId, lastFailure.Message);
-            return lastFailure;
+            _trayNotifier.NotifySigningFailure(pending.SessionId, lastResult.Message);
+            return lastResult;
         }
 
-        return lastFailure ?? new SigningResult
+        return lastResult ?? new SigningResult
         {
             Success = false,
             Message = "Signing failed.",
@@ -193,11 +193,11 @@ internal sealed class SigningCoordinator
     private static string SelectUsage(DesktopUsageMode mode, string originProcessName)
         => mode switch
         {
-            DesktopUsageMode.ClientAuthentication => "client_authentication",
-            DesktopUsageMode.DocumentSigning => "document_signing",
+            DesktopUsageMode.ClientAuthentication => CertificateUsages.ClientAuthentication,
+            DesktopUsageMode.DocumentSigning => CertificateUsages.DocumentSigning,
             _ => IsBrowserOrigin(originProcessName)
-                ? "client_authentication"
-                : "document_signing"
+                ? CertificateUsages.ClientAuthentication
+                : CertificateUsages.DocumentSigning
         };
 
     private static bool IsBrowserOrigin(string originProcessName)
@@ -207,9 +207,9 @@ internal sealed class SigningCoordinator
     }
 
     private static string UsageToLocalClassification(string usage)
-        => string.Equals(usage, "client_authentication", StringComparison.OrdinalIgnoreCase)
+        => string.Equals(usage, CertificateUsages.ClientAuthentication, StringComparison.OrdinalIgnoreCase)
             ? "authentication"
-            : string.Equals(usage, "document_signing", StringComparison.OrdinalIgnoreCase)
+            : string.Equals(usage, CertificateUsages.DocumentSigning, StringComparison.OrdinalIgnoreCase)
                 ? "signing"
                 : "unknown";
 }

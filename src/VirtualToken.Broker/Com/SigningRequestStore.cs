@@ -93,7 +93,7 @@ internal sealed class SigningRequestStore
                         "frontend",
                         SigningFailureKind.AuthRequired)
                 });
-                _log($"COM request failed. RequestId={requestId} Message={"Broker is not authenticated."}");
+                _log($"COM request failed. RequestId={requestId} Message=Broker is not authenticated.");
                 return;
             }
 
