@@ -191,7 +191,7 @@ internal sealed class BrokerOperations
                 var result = _signingCoordinator.SignHashAsync(
                     sessionId,
                     hash,
-                    currentSnapshot.AccessToken!,
+                    currentSnapshot.AccessToken,
                     currentSnapshot.RoleUuid,
                     "Active desktop signing request",
                     "Desktop",
@@ -284,7 +284,7 @@ internal sealed class BrokerOperations
         return Serialize(new SignHashResponse
         {
             Success = false,
-            Message = !string.IsNullOrWhiteSpace(lastFailure?.Message) ? lastFailure!.Message : "Signing failed after retries",
+            Message = !string.IsNullOrWhiteSpace(lastFailure?.Message) ? lastFailure.Message : "Signing failed after retries",
             RequestId = requestId,
             SessionId = sessionId,
             AuthState = validation.State,
