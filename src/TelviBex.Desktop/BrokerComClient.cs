@@ -65,7 +65,6 @@ internal sealed class BrokerComClient
         {
             using var invoker = CreateBrokerInvoker();
             invoker.Invoke(methodName, args);
-            return;
         });
 
     private static Task<TResponse> InvokeJsonAsync<TResponse>(string methodName, params object[] args)
@@ -73,7 +72,7 @@ internal sealed class BrokerComClient
         Task.Run(() =>
         {
             using var invoker = CreateBrokerInvoker();
-            var requestId = args?.OfType<string>().FirstOrDefault() ?? string.Empty;
+            var requestId = args.OfType<string>().FirstOrDefault() ?? string.Empty;
             var json = invoker.Invoke(methodName, args) as string;
             if (string.IsNullOrWhiteSpace(json))
             {

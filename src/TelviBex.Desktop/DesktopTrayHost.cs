@@ -104,9 +104,9 @@ internal sealed class DesktopTrayHost : IDisposable, ITrayNotificationHost
 
     private void ShowNotification(string title, string message)
     {
-        var trimmedMessage = string.IsNullOrWhiteSpace(message) ? "The request could not be completed." : message;
+        var balloonText = string.IsNullOrWhiteSpace(message) ? "The request could not be completed." : message;
         _notifyIcon.BalloonTipTitle = title;
-        _notifyIcon.BalloonTipText = trimmedMessage;
+        _notifyIcon.BalloonTipText = balloonText;
         _notifyIcon.ShowBalloonTip(5000);
     }
 

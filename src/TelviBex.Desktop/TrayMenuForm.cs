@@ -144,7 +144,7 @@ internal sealed class TrayMenuForm : Form
         base.OnPaint(e);
 
         using Pen borderPen = new(Color.FromArgb(223, 233, 237));
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         using GraphicsPath path = CreateRoundedPath(new Rectangle(0, 0, Width - 1, Height - 1), radius: 20);
         e.Graphics.DrawPath(borderPen, path);
     }
@@ -241,12 +241,12 @@ internal sealed class TrayMenuForm : Form
 
             TextRenderer.DrawText(e.Graphics, Text, Font, ClientRectangle, ForeColor, flags);
         }
-        }
+    }
 
-    private static System.Drawing.Drawing2D.GraphicsPath CreateRoundedPath(Rectangle bounds, int radius)
+    private static GraphicsPath CreateRoundedPath(Rectangle bounds, int radius)
     {
         int diameter = radius * 2;
-        System.Drawing.Drawing2D.GraphicsPath path = new();
+        GraphicsPath path = new();
         path.StartFigure();
         path.AddArc(bounds.Left, bounds.Top, diameter, diameter, 180, 90);
         path.AddArc(bounds.Right - diameter, bounds.Top, diameter, diameter, 270, 90);
