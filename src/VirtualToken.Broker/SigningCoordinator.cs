@@ -41,7 +41,7 @@ internal sealed class SigningCoordinator
         string keyReference,
         string hashBase64,
         string accessToken,
-        string roleUuid,
+        string? roleUuid,
         string documentName,
         string origin,
         int originProcessId,

@@ -44,7 +44,7 @@ public static class CertificateUsages
     public const string DocumentSigning = "document_signing";
     public const string ClientAuthentication = "client_authentication";
 
-    public static bool IsSupported(string usage) =>
+    public static bool IsSupported(string? usage) =>
         string.Equals(usage, DocumentSigning, StringComparison.OrdinalIgnoreCase) ||
         string.Equals(usage, ClientAuthentication, StringComparison.OrdinalIgnoreCase);
 }

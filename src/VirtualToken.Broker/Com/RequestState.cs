@@ -14,7 +14,7 @@ internal sealed record RequestState
 
     public string OriginProcessName { get; init; } = string.Empty;
 
-    public CallerIdentity CallerIdentity { get; init; }
+    public CallerIdentity? CallerIdentity { get; init; }
 
     public byte[]? Signature { get; init; }
 
